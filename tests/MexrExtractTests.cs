@@ -1,0 +1,63 @@
+using System;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+namespace CydeRex.Tests
+{
+	public class MexrExtractTests : ProgramRun
+	{
+		[Theory]
+		[InlineData("")]
+		[InlineData("-?")]
+		[InlineData("-x 1")]
+		public void Usage_IsLoggedWithoutMode(string args)
+		{
+			var (code, log) = Run(args.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+			Assert.Equal(0, code);
+			Assert.Contains("USAGE: MexrExtract -m <Mode>", log);
+			Assert.Contains("0 = FULL <Mode>", log);
+			Assert.Contains("1 = CHANGES <Mode>", log);
+			Assert.Equal(3, log.Trim().Split('\n').Length);
+		}
+
+		[Fact]
+		public void WholesaleStore_IsRefused()
+		{
+			Settings["Licensing.StoreType"] = "Wholesale";
+			var (code, log) = Run("-m", "0");
+			Assert.Equal(-1, code);
+			Assert.Contains("MexrExtract program only works for SS or CS", log);
+		}
+
+		[Fact]
+		public void MissingSetting_IsReported()
+		{
+			Settings["Shared.StoreNumber"] = "0";
+			var (code, log) = Run("-m", "0");
+			Assert.Equal(-1, code);
+			Assert.Contains("'Settings.Shared.StoreNumber' not defined.", log);
+		}
+
+		[Fact]
+		public void SecondInstance_ExitsAtOnce()
+		{
+			// The first instance waits in its SQL login on a listener that never answers.
+			TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+			silent.Start();
+			UseSqlServerAt(((IPEndPoint)silent.LocalEndpoint).Port);
+			using (Process first = Start("-m", "0"))
+			{
+				for (int i = 0; i < 200 && !silent.Pending(); i++) Thread.Sleep(50);
+				var (code, log) = Run("-m", "0");
+				Assert.Equal(-1, code);
+				Assert.Equal(string.Empty, log);
+				Assert.False(first.HasExited);
+				silent.Stop();
+				first.WaitForExit();
+			}
+		}
+	} //public class MexrExtractTests : ProgramRun
+} //namespace CydeRex.Tests

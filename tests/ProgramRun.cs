@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Xml.Linq;
+
+namespace CydeRex.Tests
+{
+	/// <summary>
+	/// Runs the built MexrExtract as a process from a copy of its output folder whose App.config holds
+	/// this test's settings, and starts the stand-in servers on free ports.
+	/// </summary>
+	public abstract class ProgramRun : IDisposable
+	{
+		protected static readonly string Root = FindRoot(AppContext.BaseDirectory);
+		protected readonly string Dir = Directory.CreateTempSubdirectory("mexr").FullName;
+		protected readonly Dictionary<string, string> Settings = new Dictionary<string, string>();
+		protected string ConnectString = "Data Source=127.0.0.1,1;Initial Catalog=Store;User ID=mexr;Password=sql-secret";
+		readonly List<Process> _servers = new List<Process>();
+
+		protected string Export { get { return Path.Combine(Dir, "export"); } }
+
+		protected ProgramRun()
+		{
+			Directory.CreateDirectory(Export);
+			Settings["TellaNex.mexrFilePath"] = Export;
+		}
+
+		static string FindRoot(string dir)
+		{
+			return Directory.Exists(Path.Combine(dir, "stubs")) ? dir : FindRoot(Path.GetDirectoryName(dir.TrimEnd('/')));
+		}
+
+		// Copies the program once per test, then writes its App.config with this test's values.
+		string Program()
+		{
+			string built = Path.Combine(Root, "src", Path.GetRelativePath(Path.Combine(Root, "tests"), AppContext.BaseDirectory));
+			string bin = Path.Combine(Dir, "bin");
+			if (!Directory.Exists(bin))
+			{
+				foreach (string file in Directory.GetFiles(built, "*", SearchOption.AllDirectories))
+				{
+					string copy = Path.Combine(bin, Path.GetRelativePath(built, file));
+					Directory.CreateDirectory(Path.GetDirectoryName(copy));
+					File.Copy(file, copy);
+				}
+				XDocument config = XDocument.Load(Path.Combine(built, "MexrExtract.dll.config"));
+				foreach (XElement add in config.Descendants("add"))
+				{
+					string key = (string)add.Attribute("key") ?? string.Empty;
+					if (add.Attribute("connectionString") != null) add.SetAttributeValue("connectionString", ConnectString);
+					else if (Settings.ContainsKey(key)) add.SetAttributeValue("value", Settings[key]);
+				}
+				config.Save(Path.Combine(bin, "MexrExtract.dll.config"));
+			}
+			return Path.Combine(bin, "MexrExtract.dll");
+		}
+
+		protected Process Start(params string[] args)
+		{
+			ProcessStartInfo info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+			info.ArgumentList.Add(Program());
+			foreach (string arg in args) info.ArgumentList.Add(arg);
+			info.Environment["PATH"] = Path.Combine(Root, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+			return Process.Start(info);
+		}
+
+		// The exit code as the program returns it, and its log.
+		protected (int, string) Run(params string[] args)
+		{
+			using (Process process = Start(args))
+			{
+				var errors = process.StandardError.ReadToEndAsync();
+				string log = process.StandardOutput.ReadToEnd() + errors.Result;
+				process.WaitForExit();
+				return ((sbyte)process.ExitCode, log);
+			}
+		}
+
+		protected static int FreePort()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
+		}
+
+		protected void UseSqlServerAt(int port)
+		{
+			ConnectString = string.Format("Data Source=127.0.0.1,{0};Initial Catalog=Store;User ID=mexr;Password=sql-secret", port);
+		}
+
+		public void Dispose()
+		{
+			foreach (Process server in _servers) server.Kill(true);
+			Directory.Delete(Dir, true);
+		}
+	} //public abstract class ProgramRun : IDisposable
+} //namespace CydeRex.Tests

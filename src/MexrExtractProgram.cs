@@ -77,9 +77,9 @@ namespace CydeRex
 
             // load path from settings
             string _destPath = Settings.TellaNex.mexrFilePath;
-            // Later steps build paths by plain concatenation, so the directory must end with a
-            // backslash.
-            if (!_destPath.EndsWith("\\")) _destPath = String.Format("{0}\\", _destPath);
+            // Later steps build paths by plain concatenation, so the directory must end with the
+            // platform's directory separator.
+            if (!_destPath.EndsWith(Path.DirectorySeparatorChar)) _destPath = String.Format("{0}{1}", _destPath, Path.DirectorySeparatorChar);
 
 
             // build bcp agrguments
@@ -149,6 +149,9 @@ namespace CydeRex
                 {
                     _log.Error("BCP Error. Verify commands.");
                 }
+
+                // Releases the exited bcp, so that the same Process object may take the next StartInfo.
+                process.Close();
 
             }
 		}

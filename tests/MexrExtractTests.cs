@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -58,6 +60,40 @@ namespace CydeRex.Tests
 				silent.Stop();
 				first.WaitForExit();
 			}
+		}
+
+		void ClearChangedFlags()
+		{
+			foreach (string table in new[] { "CatClass", "Dept", "Item" }) Sql("UPDATE " + table + " SET Changed = 0");
+		}
+
+		[Fact]
+		public void ChangesMode_WithNoChanges_SendsNothing()
+		{
+			StartSqlServer();
+			ClearChangedFlags();
+			var (code, log) = Run("-m", "1");
+			Assert.Equal(0, code);
+			Assert.Contains("Executing Spartan_Mexr_Extract_Wrapper 1", log);
+			Assert.Contains("Staged 0 classes, 0 subclasses, 0 departments, 0 items and 0 costs (mode 1)", log);
+			Assert.Equal(5, Regex.Matches(log, @"0-byte file: \w+_0042_\d{6}\.txt skipped and deleted").Count);
+			Assert.Contains("No change data exists", log);
+			Assert.Contains("No files to archive.", log);
+			Assert.Contains("No files to upload.", log);
+			Assert.Empty(Directory.GetFiles(Export));
+		}
+
+		[Fact]
+		public void FailingStagingQuery_IsLoggedAndOtherTablesGoOn()
+		{
+			StartSqlServer();
+			ClearChangedFlags();
+			Sql("ALTER TABLE Mexr_Dept_staging RENAME COLUMN RtnData TO Code");
+			var (code, log) = Run("-m", "1");
+			Assert.Equal(0, code);
+			Assert.Single(Regex.Matches(log, "BCP Error. Verify commands."));
+			Assert.Contains("4 file(s) to zip", log);
+			Assert.DoesNotContain("ProdGrpDept_0042", log.Substring(log.IndexOf("to zip")));
 		}
 	} //public class MexrExtractTests : ProgramRun
 } //namespace CydeRex.Tests

@@ -95,6 +95,37 @@ namespace CydeRex.Tests
 			ConnectString = string.Format("Data Source=127.0.0.1,{0};Initial Catalog=Store;User ID=mexr;Password=sql-secret", port);
 		}
 
+		// Starts a server with Debian's python3 and waits until it takes connections on the port.
+		protected void Serve(int port, params string[] args)
+		{
+			Process server = Process.Start(new ProcessStartInfo("/usr/bin/python3", args) { RedirectStandardError = true });
+			server.BeginErrorReadLine();
+			_servers.Add(server);
+			for (int i = 0; i < 100; i++)
+			{
+				try { new TcpClient("127.0.0.1", port).Dispose(); return; }
+				catch (SocketException) { Thread.Sleep(100); }
+			}
+			throw new TimeoutException(args[0]);
+		}
+
+		// The SQL Server stand-in on a fresh database.
+		protected void StartSqlServer()
+		{
+			int port = FreePort();
+			Serve(port, Path.Combine(Root, "stubs", "tds.py"), port.ToString(), Path.Combine(Dir, "store.db"));
+			UseSqlServerAt(port);
+		}
+
+		protected void Sql(string text)
+		{
+			using (SqlConnection cn = new SqlConnection(ConnectString))
+			{
+				cn.Open();
+				new SqlCommand(text, cn).ExecuteNonQuery();
+			}
+		}
+
 		public void Dispose()
 		{
 			foreach (Process server in _servers) server.Kill(true);

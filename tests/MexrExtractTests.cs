@@ -1,8 +1,13 @@
 using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
@@ -94,6 +99,80 @@ namespace CydeRex.Tests
 			Assert.Single(Regex.Matches(log, "BCP Error. Verify commands."));
 			Assert.Contains("4 file(s) to zip", log);
 			Assert.DoesNotContain("ProdGrpDept_0042", log.Substring(log.IndexOf("to zip")));
+		}
+
+		// A staging table's rows as bcp writes them in character mode with -t~.
+		string StagedRows(string table)
+		{
+			StringBuilder rows = new StringBuilder();
+			using (SqlConnection cn = new SqlConnection(ConnectString))
+			{
+				cn.Open();
+				SqlDataReader reader = new SqlCommand("SELECT * FROM " + table + " ORDER BY RtnData", cn).ExecuteReader();
+				object[] values = new object[reader.FieldCount];
+				while (reader.Read()) rows.Append(string.Join("~", values.Take(reader.GetValues(values)))).Append("\r\n");
+			}
+			return rows.ToString();
+		}
+
+		[Fact]
+		public void FullExtract_UploadsZipOfStagedRows()
+		{
+			StartSqlServer();
+			StartFtpServer();
+			var (code, log) = Run("-m", "0");
+			Assert.Equal(0, code);
+			Assert.Contains("Staged 2 classes, 2 subclasses, 2 departments, 3 items and 3 costs (mode 0)", log);
+			Assert.Contains("-P****", log);
+			Assert.DoesNotContain("sql-secret", log);
+			string zip = Assert.Single(Directory.GetFiles(Remote));
+			Assert.Matches(@"/ProdData_0042_\d{10}\.zip$", zip);
+			Assert.Equal(File.ReadAllBytes(zip), File.ReadAllBytes(Path.Combine(Export, "Archive", Path.GetFileName(zip))));
+			Assert.Empty(Directory.GetFiles(Export));
+			var tables = new Dictionary<string, string> { { "ProdGrpClass", "Mexr_CatClass30_staging" }, { "ProdGrpSubClass", "Mexr_CatClass50_staging" },
+				{ "ProdGrpDept", "Mexr_Dept_staging" }, { "Product", "Mexr_Item_staging" }, { "Cost", "Mexr_Cost_staging" } };
+			using (ZipArchive archive = ZipFile.OpenRead(zip))
+			{
+				Assert.Equal(5, archive.Entries.Count);
+				foreach (ZipArchiveEntry entry in archive.Entries)
+					Assert.Equal(StagedRows(tables[entry.Name.Split('_')[0]]), new StreamReader(entry.Open()).ReadToEnd());
+			}
+		}
+
+		[Fact]
+		public void TakenZipName_GetsSuffix_AndArchivedCopyIsKept()
+		{
+			StartSqlServer();
+			StartFtpServer();
+			Directory.CreateDirectory(Path.Combine(Export, "Archive"));
+			// This minute's name and the next, in case the minute turns before the zip is written.
+			foreach (DateTime time in new[] { DateTime.Now, DateTime.Now.AddMinutes(1) })
+			{
+				string name = string.Format("ProdData_0042_{0:MMddyyhhmm}.zip", time);
+				File.WriteAllText(Path.Combine(Export, name), "earlier run");
+				File.WriteAllText(Path.Combine(Export, "Archive", name), "archived");
+			}
+			var (code, log) = Run("-m", "0");
+			Assert.Equal(0, code);
+			Assert.Contains("has already been archived", log);
+			Assert.Single(Directory.GetFiles(Remote, "ProdData_0042_??????????^A.zip"));
+			foreach (string archived in Directory.GetFiles(Path.Combine(Export, "Archive"), "ProdData_0042_??????????.zip"))
+				Assert.Equal("archived", File.ReadAllText(archived));
+		}
+
+		[Theory]
+		[InlineData("TellaNex.mexrFtpPassword", "wrong")]
+		[InlineData("TellaNex.mexrFtpRemotePath", "/missing")]
+		public void FtpFailure_IsLoggedAndZipStays(string key, string value)
+		{
+			StartSqlServer();
+			StartFtpServer();
+			Settings[key] = value;
+			var (code, log) = Run("-m", "0");
+			Assert.Equal(-1, code);
+			Assert.Matches(@"ERROR Ftp\w*Exception", log);
+			Assert.Single(Directory.GetFiles(Export, "ProdData_0042_*.zip"));
+			Assert.Empty(Directory.GetFiles(Remote));
 		}
 	} //public class MexrExtractTests : ProgramRun
 } //namespace CydeRex.Tests

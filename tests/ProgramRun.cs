@@ -23,6 +23,7 @@ namespace CydeRex.Tests
 		readonly List<Process> _servers = new List<Process>();
 
 		protected string Export { get { return Path.Combine(Dir, "export"); } }
+		protected string Remote { get { return Path.Combine(Dir, "ftp", "inbound"); } }
 
 		protected ProgramRun()
 		{
@@ -115,6 +116,16 @@ namespace CydeRex.Tests
 			int port = FreePort();
 			Serve(port, Path.Combine(Root, "stubs", "tds.py"), port.ToString(), Path.Combine(Dir, "store.db"));
 			UseSqlServerAt(port);
+		}
+
+		// The FTP server, python3-pyftpdlib, with the remote folder of App.config.
+		protected void StartFtpServer()
+		{
+			int port = FreePort();
+			Directory.CreateDirectory(Remote);
+			Serve(port, "-m", "pyftpdlib", "-i", "127.0.0.1", "-p", port.ToString(), "-w", "-u", "mexr", "-P", "ftp-secret", "-d", Path.GetDirectoryName(Remote));
+			Settings["TellaNex.mexrFtpPort"] = port.ToString();
+			Settings["TellaNex.mexrFtpPassword"] = "ftp-secret";
 		}
 
 		protected void Sql(string text)

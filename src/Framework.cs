@@ -37,16 +37,16 @@ namespace CydeRex
 
 	public class CommandLineParser
 	{
-		// Switches keyed without their leading '-' or '/'; a value is the argument that follows,
-		// unless that is a switch itself.
+		// Switches keyed without their leading '-'; a value is the argument that follows, unless
+		// that is a switch itself.
 		public readonly Dictionary<string, string> Params = new Dictionary<string, string>();
 
 		public CommandLineParser(string[] args)
 		{
 			for (int i = 0; i < args.Length; i++)
 			{
-				if (!args[i].StartsWith("-") && !args[i].StartsWith("/")) continue;
-				bool hasValue = i + 1 < args.Length && !args[i + 1].StartsWith("-") && !args[i + 1].StartsWith("/");
+				if (!args[i].StartsWith("-")) continue;
+				bool hasValue = i + 1 < args.Length && !args[i + 1].StartsWith("-");
 				Params[args[i].Substring(1)] = hasValue ? args[++i] : string.Empty;
 			}
 		}

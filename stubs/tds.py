@@ -4,7 +4,7 @@ answering the login, stored procedure calls and SQL batches that System.Data.Sql
 and the client half that bcp.exe uses. Usage: tds.py PORT DBFILE (a new DBFILE is made from mexr.sql).
 A procedure is a row of the table Procedures: its statements run in order with the call's parameters
 bound by name, and each row they return is a message, as PRINT gives."""
-import os, re, socketserver, sqlite3, struct, sys
+import os, re, socket, socketserver, sqlite3, struct, sys
 
 COLLATION = bytes.fromhex('0904d00034')
 PRELOGIN = bytes([0, 0, 11, 0, 6, 1, 0, 17, 0, 1, 0xFF, 15, 0, 0, 0, 0, 0, 2])  # VERSION 15, ENCRYPTION not supported
@@ -78,7 +78,6 @@ class Connection(socketserver.StreamRequestHandler):
 		finally: db.close()
 
 def query(host, port, sql):  # the client half: runs one statement, returns its rows
-	import socket
 	with socket.create_connection((host, port)) as sock:
 		f = sock.makefile('rb')
 		for kind, data in ((0x12, b'\xFF'), (0x10, struct.pack('<I', 94) + bytes(90)), (1, struct.pack('<I', 4) + sql.encode('utf-16-le'))):

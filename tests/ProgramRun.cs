@@ -19,7 +19,7 @@ namespace CydeRex.Tests
 		protected static readonly string Root = FindRoot(AppContext.BaseDirectory);
 		protected readonly string Dir = Directory.CreateTempSubdirectory("mexr").FullName;
 		protected readonly Dictionary<string, string> Settings = new Dictionary<string, string>();
-		protected string ConnectString = "Data Source=127.0.0.1,1;Initial Catalog=Store;User ID=mexr;Password=sql-secret";
+		protected string ConnectString;
 		readonly List<Process> _servers = new List<Process>();
 
 		protected string Export { get { return Path.Combine(Dir, "export"); } }
@@ -29,6 +29,7 @@ namespace CydeRex.Tests
 		{
 			Directory.CreateDirectory(Export);
 			Settings["TellaNex.mexrFilePath"] = Export;
+			UseSqlServerAt(1);
 		}
 
 		static string FindRoot(string dir)
@@ -36,7 +37,7 @@ namespace CydeRex.Tests
 			return Directory.Exists(Path.Combine(dir, "stubs")) ? dir : FindRoot(Path.GetDirectoryName(dir.TrimEnd('/')));
 		}
 
-		// Copies the program once per test, then writes its App.config with this test's values.
+		// Copies the program and writes its App.config with this test's values, once per test.
 		string Program()
 		{
 			string built = Path.Combine(Root, "src", Path.GetRelativePath(Path.Combine(Root, "tests"), AppContext.BaseDirectory));

@@ -147,7 +147,7 @@ namespace CydeRex
 				// validate
                 if (process.ExitCode != 0)
                 {
-                    _log.Error("BCP Error. Verify commands.");
+                    throw new ApplicationException("BCP Error. Verify commands.");
                 }
 
                 // Releases the exited bcp, so that the same Process object may take the next StartInfo.
@@ -176,12 +176,13 @@ namespace CydeRex
 		{
 			// The name carries the store number padded to four digits and the time to the minute
 			// in 12-hour form without AM/PM, so two runs in the same minute, or twelve hours
-			// apart, produce the same name and fall into the suffix loop below.
+			// apart, produce the same name and fall into the suffix loop below, also once the
+			// earlier zip is uploaded and only its copy in Archive is left.
 			string zipFileName = string.Format("{0}ProdData_{1}_{2:MMddyyhhmm}.zip", path, Settings.Shared.StoreNumber.ToString().PadLeft(4,'0'), DateTime.Now);
 			
 			_log.Info(string.Format("Compressing files to '{0}'", zipFileName));
 
-			if(File.Exists(zipFileName))
+			if(File.Exists(zipFileName) || File.Exists(Path.Combine(path, "Archive", Path.GetFileName(zipFileName))))
 			{
 				bool fileExists = true;
 				// Collisions are resolved by appending "^" and a character starting at 'A'; each
@@ -194,7 +195,7 @@ namespace CydeRex
 					FileInfo fi = new FileInfo(zipFileName);
 					string fn = String.Format("{0}^{1}{2}", Path.GetFileNameWithoutExtension(fi.Name), (char)i, fi.Extension);
 					zipFileName = Path.Combine(fi.DirectoryName, fn);
-					fileExists = File.Exists(zipFileName);
+					fileExists = File.Exists(zipFileName) || File.Exists(Path.Combine(path, "Archive", fn));
 					i++;
 				} while (fileExists == true);
 			} 
@@ -206,7 +207,7 @@ namespace CydeRex
 			
 			
             Crc32 crc32 = new Crc32();
-			ZipOutputStream oZipStream = new ZipOutputStream(File.Create(zipFileName)); // Zip output stream
+			using ZipOutputStream oZipStream = new ZipOutputStream(File.Create(zipFileName)); // Zip output stream
 			oZipStream.SetLevel(compression);
 			
 			for(int ii=0;ii<filesToZip.Count;ii++) 
@@ -403,14 +404,14 @@ namespace CydeRex
         private static List<string> BuildBCPArguments(string connectString, string path) 
 		{
             // connection string
-            string[] args = connectString.Split(';');
+            string[] args = connectString.Split(';', StringSplitOptions.RemoveEmptyEntries);
 			
 			Dictionary<string, string> d = new Dictionary<string, string>();
 			for (int i = 0; i < args.Length; i++)
 			{
-				// Each connection-string pair is split on '='; a trailing ';' leaves an empty
-				// segment with no '=' and index 1 throws, and a repeated key makes Add throw.
-				d.Add(args[i].Split('=')[0], args[i].Split('=')[1]);
+				// Each connection-string pair is split on its first '=', so a value may hold '=';
+				// a repeated key makes Add throw.
+				d.Add(args[i].Split('=')[0], args[i].Split('=', 2)[1]);
 			}
 
 			// These four keys must be present under these exact spellings or the lookup throws

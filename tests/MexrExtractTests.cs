@@ -89,16 +89,15 @@ namespace CydeRex.Tests
 		}
 
 		[Fact]
-		public void FailingStagingQuery_IsLoggedAndOtherTablesGoOn()
+		public void FailingExport_StopsBeforeZip()
 		{
 			StartSqlServer();
-			ClearChangedFlags();
 			Sql("ALTER TABLE Mexr_Dept_staging RENAME COLUMN RtnData TO Code");
-			var (code, log) = Run("-m", "1");
-			Assert.Equal(0, code);
-			Assert.Single(Regex.Matches(log, "BCP Error. Verify commands."));
-			Assert.Contains("4 file(s) to zip", log);
-			Assert.DoesNotContain("ProdGrpDept_0042", log.Substring(log.IndexOf("to zip")));
+			var (code, log) = Run("-m", "0");
+			Assert.Equal(-1, code);
+			Assert.Contains("ERROR ApplicationException: BCP Error. Verify commands.", log);
+			Assert.DoesNotContain("Product_0042", log);
+			Assert.Empty(Directory.GetFiles(Export, "*.zip"));
 		}
 
 		// A staging table's rows as bcp writes them in character mode with -t~.
@@ -151,12 +150,15 @@ namespace CydeRex.Tests
 				string name = string.Format("ProdData_0042_{0:MMddyyhhmm}.zip", time);
 				File.WriteAllText(Path.Combine(Export, name), "earlier run");
 				File.WriteAllText(Path.Combine(Export, "Archive", name), "archived");
+				// An earlier ^A zip, already uploaded, left only its archived copy.
+				File.WriteAllText(Path.Combine(Export, "Archive", name.Replace(".zip", "^A.zip")), "archived");
 			}
 			var (code, log) = Run("-m", "0");
 			Assert.Equal(0, code);
 			Assert.Contains("has already been archived", log);
-			Assert.Single(Directory.GetFiles(Remote, "ProdData_0042_??????????^A.zip"));
-			foreach (string archived in Directory.GetFiles(Path.Combine(Export, "Archive"), "ProdData_0042_??????????.zip"))
+			Assert.Equal(File.ReadAllBytes(Assert.Single(Directory.GetFiles(Remote, "ProdData_0042_??????????^A^B.zip"))),
+				File.ReadAllBytes(Assert.Single(Directory.GetFiles(Path.Combine(Export, "Archive"), "*^A^B.zip"))));
+			foreach (string archived in Directory.GetFiles(Path.Combine(Export, "Archive"), "ProdData_0042_??????????*.zip").Where(f => !f.EndsWith("^B.zip")))
 				Assert.Equal("archived", File.ReadAllText(archived));
 		}
 

@@ -113,11 +113,11 @@ namespace CydeRex
 				cmd.CommandTimeout = 0;
 				cmd.Parameters.Add("@mode", SqlDbType.Bit);
                 // Any mode other than "1", including an unknown value, runs the full extract.
-                bool isChangedItems = _mode == "1" ? true: false;  
+                bool isChangedItems = _mode == "1";  
                 cmd.Parameters["@mode"].Value = isChangedItems;
 				cmd.CommandType = CommandType.StoredProcedure;
 				_log.Info("Executing {0} {1}", cmd.CommandText, _mode);
-				int rc = cmd.ExecuteNonQuery();
+				cmd.ExecuteNonQuery();
                 _log.Info("Staging tables ready for extraction");
 			}
         }
@@ -318,8 +318,6 @@ namespace CydeRex
 				_log.Info(string.Format("{0:n0} file(s) to upload from {1}.", filesToUpload.Count, path));
 			}
 
-			int cnt = 0;
-			
 			using(FTPConnection ftp = new FTPConnection()) 
 			{
 				ftp.ServerAddress = ftpHost;
@@ -341,7 +339,6 @@ namespace CydeRex
 					// Files go up one by one; if an upload throws, files already sent are deleted
 					// locally and the rest stay in place for the next run.
 					ftp.UploadFile(fileinfo.FullName, fileinfo.Name);
-					cnt++;
 					File.Delete(filename);
 				}
 			}

@@ -40,7 +40,7 @@ namespace CydeRex
                     else
                     {
                         // Wholesale stores are refused with exit code -1.
-                        if(Settings.Licensing.StoreType == CydeRex.StoreType.Wholesale)
+                        if(Settings.Licensing.StoreType == StoreType.Wholesale)
                         {
                             _log.Error("MexrExtract program only works for SS or CS");
                             return (-1);
@@ -57,7 +57,7 @@ namespace CydeRex
 			} 
 			catch (Exception ex) 
 			{
-				CydeRex.ExceptionHandler.Handle(ex);
+				ExceptionHandler.Handle(ex);
 				return (-1);
 			}
 
@@ -188,12 +188,12 @@ namespace CydeRex
 				// Collisions are resolved by appending "^" and a character starting at 'A'; each
 				// pass rebuilds from the previous candidate, so names grow as ^A, then ^A^B, and
 				// so on.
-				int i = 65;
+				char i = 'A';
 
 				do
 				{
 					FileInfo fi = new FileInfo(zipFileName);
-					string fn = String.Format("{0}^{1}{2}", Path.GetFileNameWithoutExtension(fi.Name), (char)i, fi.Extension);
+					string fn = String.Format("{0}^{1}{2}", Path.GetFileNameWithoutExtension(fi.Name), i, fi.Extension);
 					zipFileName = Path.Combine(fi.DirectoryName, fn);
 					fileExists = File.Exists(zipFileName) || File.Exists(Path.Combine(path, "Archive", fn));
 					i++;

@@ -281,20 +281,20 @@ namespace CydeRex
 			} 
 			else
 			{
-				foreach(string orderFile in filesToArchive) 
+				foreach(string zipFile in filesToArchive) 
 				{
-					string archiveFile = Path.Combine(archivePath, Path.GetFileName(orderFile));
+					string archiveFile = Path.Combine(archivePath, Path.GetFileName(zipFile));
 					
 					// An archive copy with the same name is kept rather than overwritten.
 					if(File.Exists(archiveFile)) 
 					{
 						_log.Info(string.Format("File '{0}' has already been archived to {1}.", 
-							Path.GetFileName(orderFile), archiveFile));
+							Path.GetFileName(zipFile), archiveFile));
 					} 
 					else 
 					{
-						_log.Info("copy {0} to {1}", orderFile, archiveFile);
-						File.Copy(orderFile, archiveFile);
+						_log.Info("copy {0} to {1}", zipFile, archiveFile);
+						File.Copy(zipFile, archiveFile);
 					}
 				}
 			}
